@@ -753,7 +753,7 @@ namespace ForsakenPowerDuration
             // The original display is shown again because the clones that replaced it are
             // destroyed.
             ClearPowerHud(true);
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Guid);
             instance = null;
         }
     }
