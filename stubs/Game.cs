@@ -136,7 +136,7 @@ public class Player : MonoBehaviour
     private readonly SEMan m_seman = new SEMan();
     private StatusEffect m_guardianSE;
     private float m_guardianPowerCooldown;
-    private float m_activateAt = -1f;
+    private float m_activateIn;
 
     public SEMan GetSEMan()
     {
@@ -191,7 +191,7 @@ public class Player : MonoBehaviour
             Message(MessageHud.MessageType.Center, "Forsaken power not ready.");
             return false;
         }
-        m_activateAt = Time.time + 1f;
+        m_activateIn = 1f;
         return true;
     }
 
@@ -213,10 +213,10 @@ public class Player : MonoBehaviour
     private void Update()
     {
         if (TakeInput() && Input.GetKeyDown(KeyCode.F)) StartGuardianPower();
-        if (m_activateAt >= 0f && Time.time >= m_activateAt)
+        if (m_activateIn > 0f)
         {
-            m_activateAt = -1f;
-            ActivateGuardianPower();
+            m_activateIn -= Time.deltaTime;
+            if (m_activateIn <= 0f) ActivateGuardianPower();
         }
         UpdateGuardianPower(Time.deltaTime);
         m_seman.Update(Time.deltaTime);

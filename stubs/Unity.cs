@@ -314,14 +314,15 @@ namespace UnityEngine
         LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt
     }
 
+    /// <summary>
+    /// The host holds keys for one frame at a time, so a key held is a key pressed this frame.
+    /// </summary>
     public static class Input
     {
         private static HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static HashSet<KeyCode> before = new HashSet<KeyCode>();
 
         internal static void Hold(KeyCode[] keys)
         {
-            before = held;
             held = new HashSet<KeyCode>(keys);
         }
 
@@ -332,7 +333,7 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key)
         {
-            return held.Contains(key) && !before.Contains(key);
+            return held.Contains(key);
         }
     }
 
