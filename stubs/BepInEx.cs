@@ -175,12 +175,10 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -241,7 +239,8 @@ namespace BepInEx.Configuration
         {
             KeyCode[] keys = text.Split('+')
                 .Select(part => (KeyCode)Enum.Parse(typeof(KeyCode), part.Trim(), true)).ToArray();
-            return new KeyboardShortcut(keys[keys.Length - 1], keys.Take(keys.Length - 1).ToArray());
+            return new KeyboardShortcut(keys[keys.Length - 1],
+                keys.Take(keys.Length - 1).ToArray());
         }
     }
 }

@@ -306,7 +306,6 @@ public class Hud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy()
     {
-        m_gpRoot = null;
     }
 }
 
