@@ -18,6 +18,9 @@ namespace Example
     public sealed class World
     {
         private const float Step = 0.1f;
+        /// <summary>
+        /// The game's own ids and English names of its powers, which the plug-in looks up.
+        /// </summary>
         private static readonly string[] Ids =
         {
             "GP_Eikthyr", "GP_TheElder", "GP_Bonemass", "GP_Moder",
