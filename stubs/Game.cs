@@ -172,7 +172,12 @@ public class Player : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetGuardianPower(string name)
     {
-        m_guardianSE = ObjectDB.instance.m_StatusEffects.Find(effect => effect.name == name);
+        m_guardianSE = Power(name);
+    }
+
+    private static StatusEffect Power(string name)
+    {
+        return ObjectDB.instance.m_StatusEffects.Find(effect => effect.name == name);
     }
 
     /// <summary>
@@ -240,8 +245,7 @@ public class Player : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(BinaryReader reader)
     {
-        string power = reader.ReadString();
-        m_guardianSE = ObjectDB.instance.m_StatusEffects.Find(effect => effect.name == power);
+        m_guardianSE = Power(reader.ReadString());
         m_guardianPowerCooldown = reader.ReadSingle();
         for (int count = reader.ReadInt32(); count > 0; count--)
             m_uniqueKeys.Add(reader.ReadString());
