@@ -19,12 +19,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -57,7 +55,8 @@ namespace BepInEx.Configuration
     public sealed class ConfigFile
     {
         private readonly string path;
-        private readonly Dictionary<string, string> saved = new Dictionary<string, string>();
+        private readonly Dictionary<(string, string), string> saved =
+            new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
 
         public ConfigFile(string path)
@@ -72,7 +71,7 @@ namespace BepInEx.Configuration
                 if (line.StartsWith("[") && line.EndsWith("]"))
                     section = line.Substring(1, line.Length - 2);
                 else if (!line.StartsWith("#") && equals > 0)
-                    saved[section + "\n" + line.Substring(0, equals).Trim()] =
+                    saved[(section, line.Substring(0, equals).Trim())] =
                         line.Substring(equals + 1).Trim();
             }
         }
@@ -84,7 +83,7 @@ namespace BepInEx.Configuration
                 entry.Key == key);
             if (bound != null) return (ConfigEntry<T>)bound;
             ConfigEntry<T> result = new ConfigEntry<T>(this, section, key, description);
-            result.Load(defaultValue, saved.TryGetValue(section + "\n" + key, out string text) ?
+            result.Load(defaultValue, saved.TryGetValue((section, key), out string text) ?
                 text : null);
             entries.Add(result);
             Save();
