@@ -372,9 +372,8 @@ namespace ForsakenPowerDuration
         {
             for (int i = 0; i < PowerIds.Length; i++)
             {
-                int captured = i;
                 StatusEffect prefab = db.m_StatusEffects.Find(effect =>
-                    effect != null && effect.name == PowerIds[captured]);
+                    effect != null && effect.name == PowerIds[i]);
                 // Registration runs again on ObjectDB Awake, CopyOtherDB and unknown hashes. This
                 // check makes repeats do nothing, which also keeps powers.Add from failing on a
                 // duplicate key.
@@ -384,10 +383,10 @@ namespace ForsakenPowerDuration
                 // no cooldown or keybind.
                 if (baseline <= 0 || float.IsNaN(baseline) || float.IsInfinity(baseline)) continue;
                 string vanilla = baseline.ToString("0.##", CultureInfo.InvariantCulture);
-                string section = (captured + 1).ToString("00") + " - " + PowerNames[captured];
+                string section = (i + 1).ToString("00") + " - " + PowerNames[i];
                 ConfigEntry<float> entry = Config.Bind(section, "Duration (seconds)", baseline,
                     new ConfigDescription(
-                        "How long " + PowerNames[captured] + "'s Forsaken power lasts after " +
+                        "How long " + PowerNames[i] + "'s Forsaken power lasts after " +
                         "activation. Measured in seconds: 60 = 1 minute, 300 = 5 minutes, 600 = " +
                         "10 minutes. Vanilla duration in this game version: " + vanilla +
                         " seconds. Default/Reset restores this value. Changes apply on the next " +
